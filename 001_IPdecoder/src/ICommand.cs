@@ -1,0 +1,8 @@
+namespace IPdecoder
+{
+	internal interface ICommand
+	{
+		string getName();
+	    bool do_command(string val, int auth_level);
+	}
+}

@@ -1,0 +1,34 @@
+using System.Diagnostics;
+
+namespace IPdecoder
+{
+	internal class killAll : ICommand
+	{
+		
+		public string getName()
+		{
+			return this.GetType().ToString().Substring(
+				this.GetType().ToString().LastIndexOf(".", System.StringComparison.CurrentCulture)+1);
+		}
+
+		public bool do_command(string val, int auth_level)
+		{
+			bool status = false;
+			
+			if (auth_level < 3)
+				return false;
+			
+			Process[] procs = Process.GetProcessesByName("ffmpeg64");
+			for (int i = 0; i < procs.Length; i++)
+			{
+				Process proc = procs[i];
+				proc.Kill();
+				proc.WaitForExit();
+			}
+			Web_server.nowPlay = Librarys.Sett.getSettings.logo;
+			logs.addSting("Все декодеры остановлены", 1);
+			status = true;
+			return status;
+		}
+	}
+}
