@@ -19,7 +19,7 @@ namespace IPdecoder {
 				proc.WaitForExit();
 			}
 			
-			Librarys.id.softDIR = Application.StartupPath.ToString();
+			Librarys.ServerPaths.softDIR = Application.StartupPath.ToString();
 			
 			Librarys.Sett.getSettings = Librarys.Sett.getSettings.Load(fileSettings);
 			Console.Title = Application.ProductVersion.ToString() + " Сервис " + Librarys.Sett.getSettings.logo;

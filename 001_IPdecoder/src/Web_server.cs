@@ -226,7 +226,7 @@ namespace IPdecoder {
 				stream_settings += auth_level;
 				stream_settings += "\",\n";
 				stream_settings += "\"cats\": [ ";
-				foreach (string cat in Librarys.Sett.getSettings.cat.Distinct()) {
+				foreach (string cat in Librarys.Sett.getSettings.Categories.Distinct()) {
 					stream_settings += "\"";
 					stream_settings += cat;
 					stream_settings += "\", ";
@@ -236,7 +236,7 @@ namespace IPdecoder {
 				stream_settings += "\"souces\": [";
 				for (int i = 0; i < Librarys.Sett.getSettings.names.Count; i++) {
 					stream_settings += "{ \"cat\":\"";
-					stream_settings += Convert.ToString(Librarys.Sett.getSettings.cat[i]);
+					stream_settings += Convert.ToString(Librarys.Sett.getSettings.Categories[i]);
 					stream_settings += "\", \"name\":[ \"";
 					stream_settings += Convert.ToString(Librarys.Sett.getSettings.names[i]);
 					stream_settings += "\" ] },";
