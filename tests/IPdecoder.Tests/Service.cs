@@ -22,7 +22,7 @@ namespace IPdecoder.Tests
 
 		public Service(string extra = "") {
 			Directory.CreateDirectory(Path.Combine(dir, "www"));
-			foreach (string file in new[] { "IPdecoder.exe", "Librarys.dll", "ffmpeg64.exe" })
+			foreach (string file in new[] { "IPdecoder.exe", "Librarys.dll", "ffmpeg64.exe", "www/index.html" })
 				File.Copy(Path.Combine(bin, file), Path.Combine(dir, file));
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -61,6 +61,7 @@ namespace IPdecoder.Tests
 					socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
 				if (!string.IsNullOrEmpty(password))
 					header += "Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("x:" + password)) + "\r\n";
+				socket.ReceiveTimeout = 20000;
 				socket.Connect(IPAddress.Loopback, port);
 				socket.Send(Encoding.UTF8.GetBytes("GET " + path + " HTTP/1.1\r\n" + header + "\r\n"));
 				MemoryStream response = new MemoryStream();
@@ -85,13 +86,22 @@ namespace IPdecoder.Tests
 			return Process.GetProcessesByName("ffmpeg64");
 		}
 
+		// the command line of the one ffmpeg64 that runs
+		public static string playing() {
+			return File.ReadAllText("/proc/" + Assert.Single(decoders()).Id + "/cmdline");
+		}
+
+		public string log() {
+			return File.ReadAllText(Path.Combine(dir, "logs.txt"));
+		}
+
 		public void Dispose() {
-			mono.Kill();
-			mono.WaitForExit();
 			foreach (Process decoder in decoders()) {
 				decoder.Kill();
 				decoder.WaitForExit();
 			}
+			mono.Kill();
+			mono.WaitForExit();
 			Directory.Delete(dir, true);
 		}
 	}
