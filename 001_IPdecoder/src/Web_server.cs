@@ -15,7 +15,7 @@ namespace IPdecoder {
 	static class Web_server {
 		
 		public class WebUser {
-			static int auth_level = 0;
+			int auth_level = 0;
 			string command_line = "";
 			string uri = "";
 			string query = "";
@@ -152,6 +152,8 @@ namespace IPdecoder {
 					}
 					
 					page_path = Librarys.Sett.getSettings.www_root + uri;
+					if (!Path.GetFullPath(page_path).StartsWith(Path.GetFullPath(Librarys.Sett.getSettings.www_root), System.StringComparison.CurrentCulture))
+						page_path = "";
 					
 					
 					if (!File.Exists(page_path)) {
@@ -218,7 +220,7 @@ namespace IPdecoder {
 					ns.Dispose();
 			}
 			
-			static string get_setting()
+			string get_setting()
 			{
 				string stream_settings = "";
 				stream_settings += "{\n";
@@ -245,7 +247,7 @@ namespace IPdecoder {
 				return stream_settings;
 			}
 			
-			static string get_ajax()
+			string get_ajax()
 			{
 				if (proc.IsRunning(proc.PID[3]) == null)
 					nowPlay = Librarys.Sett.getSettings.logo;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace IPdecoder.Tests
@@ -21,7 +22,7 @@ namespace IPdecoder.Tests
 		}
 
 		[Fact]
-		public void sign_in_gives_the_level_of_the_password() {
+		public async Task sign_in_gives_the_level_of_the_password() {
 			using (Service service = new Service()) {
 				foreach (string password in new[] { "", "wrong" }) {
 					string denied = service.get("/sett", password);
@@ -32,6 +33,11 @@ namespace IPdecoder.Tests
 				Assert.Equal("3", Service.field(service.get("/sett"), "auth"));
 				Assert.Equal("2", Service.field(service.get("/sett", "moder"), "auth"));
 				Assert.Equal("3", Service.field(service.get("/sett", "admin"), "auth"));
+				// an admin's request while a user's screenshot is taken leaves the user's level alone
+				Task<string> user = Task.Run(() => service.get("/sett?open=0", "user"));
+				Service.wait(() => Service.decoders().Length == 1);
+				service.get("/sett");
+				Assert.Equal("1", Service.field(await user, "auth"));
 			}
 		}
 
@@ -54,6 +60,7 @@ namespace IPdecoder.Tests
 				Assert.Contains("Content-Type: text/html", page);
 				Assert.EndsWith(File.ReadAllText(Path.Combine(service.dir, "www/index.html")), page);
 				Assert.Contains("404 : страница не найдена.", service.get("/missing.html"));
+				Assert.Contains("404 : страница не найдена.", service.get("/../settings.xml"));
 			}
 		}
 
