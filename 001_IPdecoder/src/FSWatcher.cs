@@ -25,7 +25,11 @@ namespace IPdecoder
 	
 	    private static void SettOnChanged(object source, FileSystemEventArgs e)
 	    {
-	        Librarys.Sett.getSettings = Librarys.Sett.getSettings.Load(Program.fileSettings);
+	        try {
+	            Librarys.Sett.getSettings = Librarys.Sett.getSettings.Load(Program.fileSettings);
+	        } catch (System.Exception ex) {
+	            logs.addSting("Не удалось загрузить " + Program.fileSettings + ", действуют прежние настройки: " + ex.Message, 0);
+	        }
 	    }
 	}
 }

@@ -39,9 +39,9 @@ namespace Librarys
         public int port = 8888;
 
         public int user_count = 128;
-        public string user_password = Security.Encrypt("user");
-        public string moder_password = Security.Encrypt("moder");
-        public string admin_password = Security.Encrypt("admin");
+        public string user_password;
+        public string moder_password;
+        public string admin_password;
         public int server_timeout = 5 * 1000;
         public int log_limit = 1024*100;
         public String www_root = "./www/";
@@ -83,7 +83,11 @@ namespace Librarys
             {
                 sett = (settings)XmlS.Deserialize(TextStream);
             }
-            catch { }
+            catch
+            {
+                TextStream.Dispose();
+                throw;
+            }
             if (TextStream != null)
                 TextStream.Dispose();
             return sett;

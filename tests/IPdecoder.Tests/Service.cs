@@ -14,6 +14,8 @@ namespace IPdecoder.Tests
 	class Service : IDisposable
 	{
 		public static string bin = AppDomain.CurrentDomain.BaseDirectory;
+		public static string passwords = "<user_password>" + Librarys.Security.Encrypt("user") + "</user_password><moder_password>" +
+			Librarys.Security.Encrypt("moder") + "</moder_password><admin_password>" + Librarys.Security.Encrypt("admin") + "</admin_password>";
 		public static string[] inputs = { "testsrc=size=320x180:rate=25", "smptebars=size=320x180:rate=25", "testsrc2=size=320x180:rate=25" };
 		public string dir = Path.Combine(Path.GetTempPath(), "ipdecoder-" + Guid.NewGuid().ToString("N"));
 		public int port;

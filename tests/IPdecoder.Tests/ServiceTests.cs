@@ -23,7 +23,9 @@ namespace IPdecoder.Tests
 
 		[Fact]
 		public async Task sign_in_gives_the_level_of_the_password() {
-			using (Service service = new Service()) {
+			using (Service bare = new Service())
+				Assert.StartsWith("HTTP/1.0 401", bare.get("/sett", "admin"));
+			using (Service service = new Service(Service.passwords)) {
 				foreach (string password in new[] { "", "wrong" }) {
 					string denied = service.get("/sett", password);
 					Assert.StartsWith("HTTP/1.0 401", denied);
@@ -87,7 +89,7 @@ namespace IPdecoder.Tests
 
 		[Fact]
 		public void open_as_user_sends_a_screenshot_of_the_source() {
-			using (Service service = new Service()) {
+			using (Service service = new Service(Service.passwords)) {
 				string response = service.get("/download.jpg?open=2", "user");
 				byte[] picture = File.ReadAllBytes(Path.Combine(service.dir, "www/download.jpg"));
 				Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { picture[0], picture[1] });
@@ -99,7 +101,7 @@ namespace IPdecoder.Tests
 
 		[Fact]
 		public void open_as_moderator_sends_a_playlist_of_the_source() {
-			using (Service service = new Service()) {
+			using (Service service = new Service(Service.passwords)) {
 				string m3u = service.get("/download.m3u?open=1", "moder");
 				Assert.Contains(string.Join(Environment.NewLine, "#EXTM3U", "#EXTINF:0,Source 1", Service.inputs[1]), m3u);
 				Assert.Equal("1", Service.field(service.get("/ajax", "moder"), "busy"));
@@ -119,7 +121,7 @@ namespace IPdecoder.Tests
 
 		[Fact]
 		public void killAll_stops_the_decoders_for_admin_only() {
-			using (Service service = new Service()) {
+			using (Service service = new Service(Service.passwords)) {
 				service.get("/ajax?open=0");
 				Assert.Equal("Комманда отклонена", Service.field(service.get("/ajax?killAll=1", "user"), "mess"));
 				Assert.Single(Service.decoders());
@@ -146,6 +148,9 @@ namespace IPdecoder.Tests
 			using (Service service = new Service()) {
 				service.mono.StandardInput.WriteLine("help");
 				Service.wait(() => service.console().Contains("killAll"));
+				File.WriteAllText(Path.Combine(service.dir, "settings.xml"), "<settings><port>");
+				Service.wait(() => service.log().Contains("Не удалось загрузить settings.xml"));
+				Assert.Contains("Source 2", service.get("/sett"));
 				service.write_settings("Reloaded");
 				Service.wait(() => service.get("/sett").Contains("Reloaded 2"));
 			}
