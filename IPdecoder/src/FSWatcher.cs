@@ -16,7 +16,7 @@ namespace IPdecoder
 		    watcher.Path = Path.GetDirectoryName(path);
 	        watcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite
 	           | NotifyFilters.FileName ;
-	        watcher.Filter = Path.GetFileName("settings.xml");
+	        watcher.Filter = Program.fileSettings;
 	
 	        watcher.Changed += new FileSystemEventHandler(SettOnChanged);
 	

@@ -127,9 +127,7 @@ namespace IPdecoder {
 						return;
 					}
 					
-					bool do_stat = false;
-					
-					do_stat = Commands.do_commands(query_param, query_val, auth_level);
+					bool do_stat = Commands.do_commands(query_param, query_val, auth_level);
 					
 					if (!string.IsNullOrEmpty(query_param)) {
 						string username = "";
@@ -144,8 +142,7 @@ namespace IPdecoder {
 					
 					if (Librarys.Sett.getSettings.log_limit != 0) {
 						FileInfo f = new FileInfo("logs.txt");
-						long s1 = f.Length;
-						if (s1 >= Librarys.Sett.getSettings.log_limit) {
+						if (f.Length >= Librarys.Sett.getSettings.log_limit) {
 							logs.clr();
 							logs.addSting("Логи системы были переполнены и очищены", 1);
 						}
@@ -302,8 +299,7 @@ namespace IPdecoder {
 
 		
 		private static void server_thread() {
-			IPAddress bindAddr = IPAddress.Parse("0.0.0.0");
-			server = new TcpListener(bindAddr, Librarys.Sett.getSettings.port);
+			server = new TcpListener(IPAddress.Any, Librarys.Sett.getSettings.port);
 		
 			try
 			{
