@@ -12,17 +12,16 @@ namespace IPdecoder {
 		private static void Main(string[] args) {
 			
 			Process[] procs = Process.GetProcessesByName("ffmpeg64");
-			for (int i = 0; i < procs.Length; i++)
+			foreach (Process proc in procs)
 			{
-				Process proc = procs[i];
 				proc.Kill();
 				proc.WaitForExit();
 			}
 			
-			Librarys.ServerPaths.softDIR = Application.StartupPath.ToString();
+			Librarys.ServerPaths.softDIR = Application.StartupPath;
 			
 			Librarys.Sett.getSettings = Librarys.Sett.getSettings.Load(fileSettings);
-			Console.Title = Application.ProductVersion.ToString() + " Сервис " + Librarys.Sett.getSettings.logo;
+			Console.Title = Application.ProductVersion + " Сервис " + Librarys.Sett.getSettings.logo;
 			Console.ForegroundColor = ConsoleColor.Green;
 			
 			Web_server.init();
@@ -44,7 +43,7 @@ namespace IPdecoder {
 				if (cmd.IndexOf(" ", System.StringComparison.CurrentCulture) > 0)
 					arg = cmd.Substring(cmd.IndexOf(" ", System.StringComparison.CurrentCulture)).Trim();
 	
-				bool stat = Commands.do_commands(command, arg, 10);
+				Commands.do_commands(command, arg, 10);
 			}
 		}
 	}

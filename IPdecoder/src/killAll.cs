@@ -13,22 +13,18 @@ namespace IPdecoder
 
 		public bool do_command(string val, int auth_level)
 		{
-			bool status = false;
-			
 			if (auth_level < 3)
 				return false;
 			
 			Process[] procs = Process.GetProcessesByName("ffmpeg64");
-			for (int i = 0; i < procs.Length; i++)
+			foreach (Process proc in procs)
 			{
-				Process proc = procs[i];
 				proc.Kill();
 				proc.WaitForExit();
 			}
 			Web_server.nowPlay = Librarys.Sett.getSettings.logo;
 			logs.addSting("Все декодеры остановлены", 1);
-			status = true;
-			return status;
+			return true;
 		}
 	}
 }

@@ -37,9 +37,8 @@ namespace IPdecoder
 					break;
 				case 3:
 					Process[] procs = Process.GetProcessesByName("ffmpeg64");
-					for (int i = 0; i < procs.Length; i++)
+					foreach (Process proc in procs)
 					{
-						Process proc = procs[i];
 						proc.Kill();
 						proc.WaitForExit();
 					}
