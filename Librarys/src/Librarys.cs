@@ -83,13 +83,10 @@ namespace Librarys
             {
                 sett = (settings)XmlS.Deserialize(TextStream);
             }
-            catch
+            finally
             {
                 TextStream.Dispose();
-                throw;
             }
-            if (TextStream != null)
-                TextStream.Dispose();
             return sett;
         }
     }
